@@ -1,0 +1,8 @@
+namespace Welletec.Pilot.Core
+{
+    public enum ClientFeatures
+    {
+        None,
+        ECM
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Welletec.Pilot.Core
+{
+    public interface IExceptionListener
+    {
+        void HandleError(Exception exception);
+    }
+}

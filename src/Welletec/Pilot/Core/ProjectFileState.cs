@@ -1,0 +1,9 @@
+namespace Welletec.Pilot.Core
+{
+    public enum ProjectFileState
+    {
+        Actual,
+        Modified,
+        Outdated
+    }
+}

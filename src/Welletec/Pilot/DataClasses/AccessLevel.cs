@@ -1,0 +1,10 @@
+namespace Welletec.Pilot.DataClasses
+{
+    public enum AccessLevel
+    {
+        Create,
+        Edit,
+        Rename,
+        Delete
+    }
+}

@@ -1,0 +1,8 @@
+namespace Welletec.Pilot.DataClasses
+{
+    public enum ObjectState
+    {
+        Alive,
+        Deleted
+    }
+}

@@ -1,0 +1,7 @@
+namespace Welletec.Pilot.DataClasses
+{
+    public class StateInfo
+    {
+        public ObjectState State { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Welletec.Pilot.VirtualFileSystem
+{
+    public interface IVirtualFileSystemFactory
+    {
+        IVirtualFileSystem CreateVirtualFileSystem();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Welletec.Pilot.VirtualFileSystem.ProjectItems
+{
+    public interface IProjectItemStateNotifier
+    {
+        void AddItemStateListener(IProjectItemStateListener listener);
+    }
+}
