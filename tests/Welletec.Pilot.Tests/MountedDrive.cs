@@ -1,11 +1,16 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading;
 using Fsp;
+using Fsp.Interop;
 using Welletec.Pilot.Common;
 using Welletec.Pilot.VirtualFileSystem;
 using Welletec.Pilot.VirtualFileSystem.Fsp;
+using Welletec.Pilot.VirtualFileSystem.ProjectItems;
 using Xunit;
 using FileInfo = Fsp.Interop.FileInfo;
 
@@ -83,6 +88,37 @@ namespace Welletec.Pilot.Tests
             {
                 buffer.Free();
             }
+        }
+
+        public List<string> List(object handle, string marker = null)
+        {
+            var names = new List<string>();
+            object context = null;
+            while (Drive.ReadDirectoryEntry(null, handle, null, marker, ref context, out var name, out _))
+                names.Add(name);
+            return names;
+        }
+
+        public ProjectItem Item(string path)
+        {
+            return Context.Controller.GetProjectItemByPath(path.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries));
+        }
+
+        /// <summary>
+        /// Waits up to two seconds for the host to be told of the notice.
+        /// </summary>
+        public static bool WaitForNotice(string fileName, NotifyAction action, NotifyFilter filter = NotifyFilter.None)
+        {
+            for (var i = 0; i < 100; i++)
+            {
+                lock (FileSystemHost.Notifications)
+                {
+                    if (FileSystemHost.Notifications.Any(x => x.FileName == fileName && x.Action == action && (x.Filter & filter) == filter))
+                        return true;
+                }
+                Thread.Sleep(20);
+            }
+            return false;
         }
 
         public FileInfo Info(object handle)
