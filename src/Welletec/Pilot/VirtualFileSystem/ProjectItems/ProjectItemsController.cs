@@ -55,7 +55,7 @@ namespace Welletec.Pilot.VirtualFileSystem.ProjectItems
                 case AccessLevel.Create:
                     return projectItem is IFolderItem folderItem && !folderItem.IsRoot;
                 default:
-                    return projectItem.Parent != null && !projectItem.Parent.IsRoot;
+                    return projectItem.DemandMove();
             }
         }
 
