@@ -98,12 +98,21 @@ namespace Welletec.Pilot.Tests
         [Fact]
         public void ReadsFilesByPathAndById()
         {
+            var appender = new MemoryAppender();
+            BasicConfigurator.Configure(appender);
             using (var drive = new MountedDrive())
             {
                 var handle = drive.Open(@"\Project\Docs\a.txt");
                 Assert.Equal(STATUS_SUCCESS, drive.Read(handle, 1, 100, out var text));
                 Assert.Equal("ello", text);
                 Assert.Equal(STATUS_END_OF_FILE, drive.Read(handle, 5, 10, out _));
+                // A handle opened for attributes only is not told to the open/close controllers.
+                var closed = "Closed " + drive.Disk(@"Project\Docs\a.txt");
+                Assert.Equal(STATUS_SUCCESS, drive.Open(@"\Project\Docs\a.txt", out var probe, 0x80));
+                drive.Drive.Close(null, probe);
+                Assert.DoesNotContain(appender.GetEvents(), x => x.RenderedMessage == closed);
+                drive.Drive.Close(null, handle);
+                Assert.Contains(appender.GetEvents(), x => x.RenderedMessage == closed);
 
                 var id = drive.Item(@"Project\Docs\a.txt").Id;
                 Assert.Equal(STATUS_SUCCESS, drive.Read(drive.Open($@"\@.getfilebyid.@\{id}.txt"), 0, 10, out text));

@@ -10,7 +10,7 @@ namespace Welletec.Pilot.VirtualFileSystem
         void OnOpened(ProjectItem projectItem);
 
         /// <summary>
-        /// Called for each handle closed on the item.
+        /// Called for each handle closed on the item whose open was told to OnOpened.
         /// </summary>
         void OnClosed(ProjectItem projectItem);
     }

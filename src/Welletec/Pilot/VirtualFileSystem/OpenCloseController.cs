@@ -5,17 +5,20 @@ using log4net;
 namespace Welletec.Pilot.VirtualFileSystem
 {
     /// <summary>
-    /// Logs a file opened for its data, and its close once the last handle on it is closed.
+    /// Logs a file opened for its data, and its close once the last handle opened for its data
+    /// is closed.
     /// </summary>
     public class OpenCloseController : IOpenCloseController
     {
         private static readonly ILog Logger = LogManager.GetLogger(typeof(OpenCloseController));
 
-        private readonly HashSet<ProjectItem> _opened = new HashSet<ProjectItem>();
+        private readonly Dictionary<ProjectItem, int> _opened = new Dictionary<ProjectItem, int>();
 
         public void OnOpened(ProjectItem projectItem)
         {
-            if (_opened.Add(projectItem))
+            _opened.TryGetValue(projectItem, out var handles);
+            _opened[projectItem] = handles + 1;
+            if (handles == 0)
             {
                 Logger.InfoFormat("Opened {0}", projectItem.FullPath);
             }
@@ -23,10 +26,17 @@ namespace Welletec.Pilot.VirtualFileSystem
 
         public void OnClosed(ProjectItem projectItem)
         {
-            if (!projectItem.IsOpened && _opened.Remove(projectItem))
+            if (!_opened.TryGetValue(projectItem, out var handles))
             {
-                Logger.InfoFormat("Closed {0}", projectItem.FullPath);
+                return;
             }
+            if (handles > 1)
+            {
+                _opened[projectItem] = handles - 1;
+                return;
+            }
+            _opened.Remove(projectItem);
+            Logger.InfoFormat("Closed {0}", projectItem.FullPath);
         }
     }
 }

@@ -418,7 +418,7 @@ namespace Welletec.Pilot.VirtualFileSystem.Fsp
                 {
                     ProjectItem projectItem = _openedFilesMonitor[handle.OpenId];
                     _openedFilesMonitor.RemoveOpenedFile(handle.OpenId);
-                    if (projectItem != null)
+                    if (projectItem != null && handle.NotifyClosed)
                     {
                         foreach (IOpenCloseController controller in _openCloseControllers)
                         {
@@ -1050,7 +1050,7 @@ namespace Welletec.Pilot.VirtualFileSystem.Fsp
                     controller.OnOpened(projectItem);
                 }
             }
-            return new FspFileHandle(openId, projectItem.IsDirectory);
+            return new FspFileHandle(openId, projectItem.IsDirectory, notifyOpened);
         }
 
         private static void ClearFile(ProjectFile projectFile)
