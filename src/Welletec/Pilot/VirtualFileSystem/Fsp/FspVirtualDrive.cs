@@ -817,7 +817,7 @@ namespace Welletec.Pilot.VirtualFileSystem.Fsp
 
         private Int32 MoveItem(ProjectItem projectItem, String[] targetNameParts)
         {
-            IFolderItem targetParent = projectItem.Parent;
+            IFolderItem oldParent = projectItem.Parent;
             IFolderItem newParent = _controller.GetProjectItemByPath(targetNameParts.Take(targetNameParts.Length - 1).ToArray()) as IFolderItem;
             if (newParent == null)
             {
@@ -832,7 +832,7 @@ namespace Welletec.Pilot.VirtualFileSystem.Fsp
             {
                 return STATUS_SUCCESS;
             }
-            if (ReferenceEquals(targetParent, newParent))
+            if (ReferenceEquals(oldParent, newParent))
             {
                 if (!_controller.ValidateAccess(projectItem, AccessLevel.Rename))
                 {
@@ -843,14 +843,14 @@ namespace Welletec.Pilot.VirtualFileSystem.Fsp
             }
             // Moving between folders needs Create on both the old and the new parent, Delete on
             // the item, and the controller's move rule, unless the new name is a temp name.
-            if (!_tempFileDetector.IsTempFile(newName) && !(_controller.ValidateAccess(targetParent, AccessLevel.Create)
+            if (!_tempFileDetector.IsTempFile(newName) && !(_controller.ValidateAccess(oldParent, AccessLevel.Create)
                 && _controller.ValidateAccess(newParent, AccessLevel.Create)
                 && _controller.ValidateAccess(projectItem, AccessLevel.Delete)
-                && _controller.ValidateMoveAccess(projectItem, targetParent, newParent)))
+                && _controller.ValidateMoveAccess(projectItem, oldParent, newParent)))
             {
                 return STATUS_ACCESS_DENIED;
             }
-            projectItem.Move(newName, targetParent, newParent);
+            projectItem.Move(newName, oldParent, newParent);
             return STATUS_SUCCESS;
         }
 
