@@ -291,15 +291,15 @@ namespace Welletec.Pilot.VirtualFileSystem.Fsp
                     if (!isDirectory && isTemp || _controller.ValidateAccess(parentItem, AccessLevel.Create))
                     {
                         ProjectItem newItem;
-                        ProjectFile tempFile;
+                        ProjectFile restoredFile;
                         // If a file with this path is waiting in the delete queue, as happens when
                         // an editor deletes and recreates a file while saving, the same project
                         // file is restored and emptied instead of creating a new one.
-                        if (!isDirectory && _deleteQueue.TryRestoreFile(Path.Combine(parentItem.FullPath, name), out tempFile))
+                        if (!isDirectory && _deleteQueue.TryRestoreFile(Path.Combine(parentItem.FullPath, name), out restoredFile))
                         {
-                            OnRestored(tempFile);
-                            ClearFile(tempFile);
-                            newItem = tempFile;
+                            OnRestored(restoredFile);
+                            ClearFile(restoredFile);
+                            newItem = restoredFile;
                         }
                         else
                         {
