@@ -460,7 +460,7 @@ namespace Welletec.Pilot.VirtualFileSystem.Fsp
                     using (Stream stream = fileItem.GetStream())
                     {
                         stream.Seek((long)offset, SeekOrigin.Begin);
-                        while (readed < (long)length)
+                        while (readed < length)
                         {
                             int chunk = stream.Read(data, readed, (int)length - readed);
                             if (chunk == 0)
